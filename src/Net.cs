@@ -100,7 +100,7 @@ namespace MoonHistory
                         if (token != _syncToken || _gotSnapshot) return;
                         // A started but unfinished transfer proves the host runs the mod, even if
                         // it never completed.
-                        Store.OnSyncResult(Assembler.Started || Store.HostHasMod ? RunStatus.NoCheckpoint : RunStatus.NoHostMod);
+                        Store.OnSyncResult(Assembler.Started || Store.HostHasMod ? RunStatus.SyncFailed : RunStatus.NoHostMod);
                     });
                 });
             });

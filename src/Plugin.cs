@@ -78,6 +78,9 @@ namespace MoonHistory
         }
     }
 
+    /// <summary>How a day's haul is worked out: see the HaulMethod setting.</summary>
+    public enum HaulMethodKind { Kept, Vanilla }
+
     internal static class Cfg
     {
         internal static ConfigEntry<bool> Enabled, RecordAllTime, RecordChallengeMoons, RecordCompany;

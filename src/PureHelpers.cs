@@ -15,6 +15,13 @@ namespace MoonHistory
         public ScrapItem(ulong id, int value) { Id = id; Value = value; }
     }
 
+    public struct HaulResult
+    {
+        public int Haul;
+        public int ShipAfter;
+        public int Lost;
+    }
+
     // What the ship's total did across one workday. "lost" is only worked out on a wipe;
     // it is not a general "scrap left behind" figure. Inputs are ids + values and the
     // before-count, taken by the caller — no game types, no clock.

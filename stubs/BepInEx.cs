@@ -1,0 +1,198 @@
+// Stand-in for the BepInEx mod loader: the plugin base class and attributes, its paths, the
+// config file and the log. Not the loader: only what the mod and the example call.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+    }
+
+    public sealed class PluginInfo
+    {
+        public BepInPlugin Metadata;
+        /// <summary>The plugin assembly's path.</summary>
+        public string Location;
+    }
+
+    public static class Paths
+    {
+        /// <summary>BepInEx under the working folder.</summary>
+        public static string BepInExRootPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        public PluginInfo Info { get; }
+        protected ManualLogSource Logger { get; }
+        public ConfigFile Config { get; }
+
+        protected BaseUnityPlugin()
+        {
+            var meta = GetType().GetCustomAttribute<BepInPlugin>();
+            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Logger = new ManualLogSource(meta.Name);
+            Config = new ConfigFile(Path.Combine(Paths.BepInExRootPath, "config", meta.GUID + ".cfg"));
+        }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public sealed class ManualLogSource
+    {
+        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public void LogInfo(object data) => Write("Info", data);
+        public void LogWarning(object data) => Write("Warning", data);
+        public void LogError(object data) => Write("Error", data);
+        public void LogDebug(object data) => Write("Debug", data);
+        private void Write(string level, object data) => Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    public class ConfigDescription
+    {
+        public string Description { get; }
+        public AcceptableValueRange<int> AcceptableValues { get; }
+        public ConfigDescription(string description, AcceptableValueRange<int> acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
+    }
+
+    public sealed class AcceptableValueRange<T> where T : IComparable
+    {
+        public T MinValue { get; }
+        public T MaxValue { get; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        public T Clamp(T value) => value.CompareTo(MinValue) < 0 ? MinValue : value.CompareTo(MaxValue) > 0 ? MaxValue : value;
+    }
+
+    public abstract class ConfigEntryBase
+    {
+        public string Section, Key;
+        public ConfigDescription Description;
+        internal ConfigFile File;
+        public abstract string GetSerializedValue();
+        /// <summary>As an in-game config manager does: parse the text and set the value.</summary>
+        public abstract void SetSerializedValue(string value);
+    }
+
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        private T _value;
+
+        public T Value
+        {
+            get => _value;
+            set
+            {
+                if (Description.AcceptableValues != null) value = (T)(object)Description.AcceptableValues.Clamp((int)(object)value);
+                if (Equals(_value, value)) return;
+                _value = value;
+                File.OnChanged();
+            }
+        }
+
+        internal void Load(string text)
+        {
+            try { _value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text.Trim()); }
+            catch (Exception) { return; }
+            if (Description.AcceptableValues != null) _value = (T)(object)Description.AcceptableValues.Clamp((int)(object)_value);
+        }
+
+        public override string GetSerializedValue() => TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(_value);
+        public override void SetSerializedValue(string value) => Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(value.Trim());
+    }
+
+    /// <summary>A plain [Section] / Key = Value file; missing keys are written back with their descriptions.</summary>
+    public sealed class ConfigFile
+    {
+        public string ConfigFilePath { get; }
+        public event EventHandler SettingChanged;
+        private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
+        private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+
+        public ConfigFile(string path)
+        {
+            ConfigFilePath = path;
+            if (!System.IO.File.Exists(path)) return;
+            var section = "";
+            foreach (var raw in System.IO.File.ReadAllLines(path))
+            {
+                var line = raw.Trim();
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
+                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
+                    _read[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1);
+            }
+        }
+
+        public ConfigEntryBase this[string section, string key] => _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+            => Bind(section, key, defaultValue, new ConfigDescription(description));
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
+        {
+            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = configDescription, File = this };
+            entry.Load(TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(defaultValue));
+            _entries.Add(entry);
+            if (_read.TryGetValue(section + "." + key, out var text)) entry.Load(text);
+            else Save();
+            return entry;
+        }
+
+        internal void OnChanged()
+        {
+            Save();
+            SettingChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void Save()
+        {
+            // Bound entries with their descriptions, then values read from the file that nothing bound yet.
+            var rows = _entries.Select(e => (e.Section, e.Key, Note: "## " + e.Description.Description, Text: e.GetSerializedValue())).ToList();
+            foreach (var kv in _read)
+            {
+                var dot = kv.Key.IndexOf('.');
+                var (section, key) = (kv.Key.Substring(0, dot), kv.Key.Substring(dot + 1));
+                if (this[section, key] == null) rows.Add((section, key, null, kv.Value.Trim()));
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            using var w = new StreamWriter(ConfigFilePath);
+            foreach (var group in rows.GroupBy(r => r.Section))
+            {
+                w.WriteLine("[" + group.Key + "]");
+                w.WriteLine();
+                foreach (var r in group)
+                {
+                    if (r.Note != null) w.WriteLine(r.Note);
+                    w.WriteLine(r.Key + " = " + r.Text);
+                    w.WriteLine();
+                }
+            }
+        }
+    }
+}
