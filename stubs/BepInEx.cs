@@ -25,14 +25,11 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata;
         /// <summary>The plugin assembly's path.</summary>
         public string Location;
     }
@@ -52,7 +49,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.BepInExRootPath, "config", meta.GUID + ".cfg"));
         }
@@ -63,13 +60,13 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _source;
+        public ManualLogSource(string sourceName) { _source = sourceName; }
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         public void LogDebug(object data) => Write("Debug", data);
-        private void Write(string level, object data) => Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
+        private void Write(string level, object data) => Console.WriteLine("[" + level + ":" + _source + "] " + data);
     }
 }
 
@@ -84,10 +81,9 @@ namespace BepInEx.Configuration
 
     public sealed class AcceptableValueRange<T> where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-        public T Clamp(T value) => value.CompareTo(MinValue) < 0 ? MinValue : value.CompareTo(MaxValue) > 0 ? MaxValue : value;
+        private readonly T _min, _max;
+        public AcceptableValueRange(T minValue, T maxValue) { _min = minValue; _max = maxValue; }
+        public T Clamp(T value) => value.CompareTo(_min) < 0 ? _min : value.CompareTo(_max) > 0 ? _max : value;
     }
 
     public abstract class ConfigEntryBase

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace LethalModDataLib.Enums
 {
-    public enum SaveLocation { CurrentSave, GeneralSave }
+    public enum SaveLocation { CurrentSave }
 }
 
 namespace LethalModDataLib.Events
@@ -16,12 +16,13 @@ namespace LethalModDataLib.Events
     {
         public static event Action<bool, string> PostLoadGameEvent;
         public static event Action<bool, string> PostSaveGameEvent;
+#pragma warning disable CS0067 // subscribed by the mod; the example plays no autosave
         public static event Action<bool, string> PostAutoSaveEvent;
+#pragma warning restore CS0067
         public static event Action PostResetSavedGameValuesEvent;
 
         public static void RaiseLoad(bool isChallengeFile, string saveFileName) => PostLoadGameEvent?.Invoke(isChallengeFile, saveFileName);
         public static void RaiseSave(bool isChallengeFile, string saveFileName) => PostSaveGameEvent?.Invoke(isChallengeFile, saveFileName);
-        public static void RaiseAutoSave(bool isChallengeFile, string saveFileName) => PostAutoSaveEvent?.Invoke(isChallengeFile, saveFileName);
         public static void RaiseReset() => PostResetSavedGameValuesEvent?.Invoke();
     }
 }
@@ -52,7 +53,6 @@ namespace LethalModDataLib.Features
         }
 
         private static string PathOf(string key, SaveLocation saveLocation)
-            => Path.Combine(Directory.GetCurrentDirectory(), "ModData",
-                saveLocation == SaveLocation.CurrentSave ? GameNetworkManager.Instance?.currentSaveFileName ?? "NoSave" : "General", key + ".json");
+            => Path.Combine(Directory.GetCurrentDirectory(), "ModData", GameNetworkManager.Instance?.currentSaveFileName ?? "NoSave", key + ".json");
     }
 }

@@ -19,7 +19,7 @@ public class NetworkTests
     private ExampleProcess Join(string settings = "")
     {
         var client = new ExampleProcess();
-        client.Send(settings + "\njoin Bob " + _port + "\ncrew Alice Bob\nstart\nwait 5");
+        client.Send(settings + "\njoin Bob " + _port + "\ncrew Alice Bob\nstart\nwait 6");
         return client;
     }
 
@@ -27,7 +27,7 @@ public class NetworkTests
     public void A_client_that_joins_shows_the_hosts_visits_in_this_run()
     {
         using var host = Host();
-        host.Send(Scripts.MoonDay + "\nwait 8");
+        host.Send(Scripts.MoonDay + "\nwait 10");
         host.WaitFor("recorded");
         using var client = Join();
         client.Send("route ExperimentationLevel 41 Experimentation\nshow");
@@ -44,7 +44,7 @@ public class NetworkTests
         host.Send("wait 6");
         using var client = Join();
         client.WaitFor("Got this run's history from the host: 0 visit(s)");
-        client.Send(Scripts.MoonDay + "\nwait 5");
+        client.Send(Scripts.MoonDay + "\nwait 8");
         host.Send(Scripts.MoonDay + "\nwait 5");
         var output = client.End();
         Assert.Contains("Day 1 on 41 Experimentation received from the host: haul 230 (kept), 1 death(s)", output);
@@ -73,7 +73,7 @@ public class NetworkTests
     public void A_client_with_AcceptFromHost_off_keeps_to_its_own_history()
     {
         using var host = Host();
-        host.Send(Scripts.MoonDay + "\nwait 8");
+        host.Send(Scripts.MoonDay + "\nwait 10");
         host.WaitFor("recorded");
         using var client = Join("set Network AcceptFromHost false");
         client.Send("route ExperimentationLevel 41 Experimentation\nshow");

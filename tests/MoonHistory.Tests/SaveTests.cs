@@ -25,7 +25,7 @@ public class SaveTests
     }
 
     [Fact]
-    public void Days_missing_from_the_record_are_counted()
+    public void Days_missing_from_the_record_are_counted_and_a_save_behind_it_starts_a_new_run()
     {
         using var first = new ExampleProcess();
         first.Send(Scripts.Day + "\nsave");
@@ -33,6 +33,10 @@ public class SaveTests
         var output = ExampleProcess.Run(Restart + "\nland\nshow", first.Folder);
         Assert.Contains("2 day(s) of this run weren't recorded (save is at day 3, record at day 1)", output);
         Assert.Contains("  2 days of this run weren't recorded", output);
+
+        output = ExampleProcess.Run(Restart.Replace("day 3", "day 0") + "\nland\nshow", first.Folder);
+        Assert.Contains("The save is at day 0 but this run's history is at day 1: the slot was reset elsewhere, starting a new run", output);
+        Assert.Contains("Visits: 0 this run · 1 all time", output);
     }
 
     [Fact]
