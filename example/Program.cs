@@ -28,6 +28,7 @@ internal static class Program
     private static readonly Dictionary<string, SelectableLevel> Levels = new Dictionary<string, SelectableLevel>();
 
     private static StartOfRound Sor => StartOfRound.Instance ?? throw new InvalidOperationException("start the session first (start)");
+    private static bool IsServer => NetworkManager.Singleton is { IsServer: true };
     private static SelectableLevel Level => Sor.currentLevel ?? throw new InvalidOperationException("route to a moon first (route)");
 
     private static void Main(string[] args)
@@ -121,7 +122,7 @@ internal static class Program
                 carried.isInShipRoom = true;
                 break;
             case "land":
-                if (NetworkManager.Singleton is { IsServer: true }) { Sor.StartGame(); if (Mods.Loaded) Mods.Apply(); }
+                if (IsServer) { Sor.StartGame(); if (Mods.Loaded) Mods.Apply(); }
                 RoundManager.Instance.FinishGeneratingNewLevelClientRpc();
                 Sor.shipHasLanded = true;
                 break;
@@ -135,7 +136,7 @@ internal static class Program
             case "takeoff":
                 var end = Sor.EndOfGame(0, Sor.allPlayerScripts.Length, Int(1));
                 while (end.MoveNext()) { }
-                if (NetworkManager.Singleton is { IsServer: true }) RoundManager.Instance.DespawnPropsAtEndOfRound(Sor.allPlayersDead);
+                if (IsServer) RoundManager.Instance.DespawnPropsAtEndOfRound(Sor.allPlayersDead);
                 // The next day: the crew is back, the next moon's scrap isn't counted yet.
                 foreach (var p in Sor.allPlayerScripts) p.isPlayerDead = false;
                 Sor.allPlayersDead = false;

@@ -71,7 +71,7 @@ internal static class Game
     /// <summary>Brutal Company Minus's current events by name; null when that mod isn't loaded.</summary>
     internal static List<string> EventsHost()
     {
-        var list = T("BrutalCompanyMinus.Minus.EventManager")?.GetField("currentEvents", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) as IEnumerable;
+        var list = StaticField("BrutalCompanyMinus.Minus.EventManager", "currentEvents") as IEnumerable;
         if (list == null) return null;
         var names = new List<string>();
         foreach (var e in list)
@@ -83,6 +83,9 @@ internal static class Game
     internal static List<string> EventsClient() => EventsHost();
 
     /// <summary>SimpleTeamLives' life count; null when that mod isn't loaded.</summary>
-    internal static int? StlLives()
-        => T("SimpleTeamLives.TeamLives")?.GetField("Lives", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) as int?;
+    internal static int? StlLives() => StaticField("SimpleTeamLives.TeamLives", "Lives") as int?;
+
+    /// <summary>A static field of a type found by T, or null when the type or field isn't there.</summary>
+    private static object StaticField(string typeName, string field)
+        => T(typeName)?.GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
 }

@@ -105,22 +105,27 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                if (Description.AcceptableValues != null) value = (T)(object)Description.AcceptableValues.Clamp((int)(object)value);
+                value = Clamped(value);
                 if (Equals(_value, value)) return;
                 _value = value;
                 File.OnChanged();
             }
         }
 
+        /// <summary>Sets the value as read or bound, without a change event; text that doesn't parse is ignored.</summary>
+        internal void Load(T value) => _value = Clamped(value);
+
         internal void Load(string text)
         {
-            try { _value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text.Trim()); }
-            catch (Exception) { return; }
-            if (Description.AcceptableValues != null) _value = (T)(object)Description.AcceptableValues.Clamp((int)(object)_value);
+            try { Load(Parse(text)); }
+            catch (Exception) { }
         }
 
+        private T Clamped(T value) => Description.AcceptableValues != null ? (T)(object)Description.AcceptableValues.Clamp((int)(object)value) : value;
+        private static T Parse(string text) => (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text.Trim());
+
         public override string GetSerializedValue() => TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(_value);
-        public override void SetSerializedValue(string value) => Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(value.Trim());
+        public override void SetSerializedValue(string value) => Value = Parse(value);
     }
 
     /// <summary>A plain [Section] / Key = Value file; missing keys are written back with their descriptions.</summary>
@@ -139,9 +144,9 @@ namespace BepInEx.Configuration
             foreach (var raw in System.IO.File.ReadAllLines(path))
             {
                 var line = raw.Trim();
+                var eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                    _read[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1);
+                else if (!line.StartsWith("#") && eq > 0) _read[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1);
             }
         }
 
@@ -153,7 +158,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = configDescription, File = this };
-            entry.Load(TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(defaultValue));
+            entry.Load(defaultValue);
             _entries.Add(entry);
             if (_read.TryGetValue(section + "." + key, out var text)) entry.Load(text);
             else Save();

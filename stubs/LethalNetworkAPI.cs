@@ -27,10 +27,17 @@ namespace LethalNetworkAPI
             return new LNetworkMessage<TData> { _name = identifier };
         }
 
-        public void SendClients(TData data) { foreach (var id in Link.Clients()) SendClient(data, id); }
-        public void SendClient(TData data, ulong clientId) => Link.Send(clientId, _name + "\t" + JsonConvert.SerializeObject(data));
+        public void SendClients(TData data)
+        {
+            var line = Line(data);
+            foreach (var id in Link.Clients()) Link.Send(id, line);
+        }
+
+        public void SendClient(TData data, ulong clientId) => Link.Send(clientId, Line(data));
         /// <summary>Reaches the host, which learns the sender's client id from the connection.</summary>
-        public void SendServer(TData data) => Link.Send(Link.HostId, _name + "\t" + JsonConvert.SerializeObject(data));
+        public void SendServer(TData data) => Link.Send(Link.HostId, Line(data));
+
+        private string Line(TData data) => _name + "\t" + JsonConvert.SerializeObject(data);
     }
 
     /// <summary>The stand-in's transport: the example hosts or joins on a loopback port.</summary>
