@@ -107,8 +107,8 @@ internal static class Program
                 else TimeOfDay.Instance.normalizedTimeOfDay = Int(1) / (TimeOfDay.Instance.numberOfHours * 60f);
                 break;
             case "total": RoundManager.Instance.totalScrapValueInLevel = Int(1); break;
-            case "events": Mods.Events(Rest(1).Split(',').Select(e => e.Trim()).Where(e => e.Length > 0)); break;
-            case "lives": Mods.Lives(Int(1)); break;
+            case "events": Mods.Need(); Mods.Events(Rest(1).Split(',').Select(e => e.Trim()).Where(e => e.Length > 0)); break;
+            case "lives": Mods.Need(); Mods.Lives(Int(1)); break;
             case "scrap":
                 var item = new GameObject("scrap").AddComponent<GrabbableObject>();
                 item.itemProperties = new Item { isScrap = true };
@@ -134,6 +134,7 @@ internal static class Program
                 break;
             case "leave": Sor.ShipLeave(); break;
             case "takeoff":
+                _ = Level; // EndOfGame reads the moon: refused before any route
                 var end = Sor.EndOfGame(0, Sor.allPlayerScripts.Length, Int(1));
                 while (end.MoveNext()) { }
                 if (IsServer) RoundManager.Instance.DespawnPropsAtEndOfRound(Sor.allPlayersDead);
@@ -178,17 +179,18 @@ internal static class Program
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Load() { EventManager.currentEvents.Clear(); TeamLives.Lives = 0; Loaded = true; }
 
+        /// <summary>Refuses before a method that names the mods' types is compiled, which would load them.</summary>
+        internal static void Need() { if (!Loaded) throw new InvalidOperationException("load the optional mods first (mods)"); }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Events(IEnumerable<string> names)
         {
-            if (!Loaded) throw new InvalidOperationException("load the optional mods first (mods)");
             EventManager.currentEvents = names.Select(n => new MEvent(n)).ToList();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Lives(int lives)
         {
-            if (!Loaded) throw new InvalidOperationException("load the optional mods first (mods)");
             TeamLives.Lives = lives;
         }
 

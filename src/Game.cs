@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MoonHistory;
 
-/// <summary>The mod's reads of the game's state: false or null where the object isn't there.</summary>
+/// <summary>The mod's reads of the game's state: false, null or 0 where the object isn't there.</summary>
 internal static class Game
 {
     internal static bool IsServer => NetworkManager.Singleton is { IsServer: true };

@@ -5,7 +5,7 @@ namespace MoonHistory;
 
 /// <summary>
 /// The history panel's text for the moon the ship is at, read by the Day Info panel. Kept until
-/// Store.Serial, Cfg.Version or the current level changes.
+/// Store.Serial, Cfg.Version or the current level changes, or the ship lands or leaves.
 /// </summary>
 public static class HistoryApi
 {

@@ -24,7 +24,8 @@ public sealed class Visit
     public int Quota;
     public bool Company;
     public bool Challenge;
-    /// <summary>Recorded by the host (true) or by this client alone (false).</summary>
+    /// <summary>Written by the host (true) or by a client (false): a client's own record, or its
+    /// all-time copy of a visit the host recorded.</summary>
     public bool Host;
     public string Interior;
     public string Weather;

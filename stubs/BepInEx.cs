@@ -17,14 +17,13 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 

@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -49,9 +49,7 @@ namespace UnityEngine
         public GameObject gameObject;
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         /// <summary>Runs to the first yield now, like the engine, then on the frame loop.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)

@@ -94,4 +94,22 @@ public class DayTests
         Assert.Contains("Events: Hoarding Bugs ×1 · Meteor Shower ×1 (all time)", output);
         Assert.Equal(new[] { "Meteor Shower", "Hoarding Bugs" }, Visit.FromJson(p.Read("BepInEx/MoonHistory/visits.jsonl").Trim()).Events);
     }
+
+    [Fact]
+    public void Refused_commands_leave_the_optional_mods_unloaded_and_the_script_going()
+    {
+        var output = ExampleProcess.Run(Scripts.Session + """
+
+            lives 2
+            takeoff 0
+            route TitanLevel 8 Titan
+            land
+            leave
+            takeoff 0
+            """);
+        Assert.Contains("can't do that: load the optional mods first (mods)", output);
+        Assert.Contains("can't do that: route to a moon first (route)", output);
+        Assert.Contains("Day 1 on 8 Titan recorded: haul 0 (kept)", output);
+        Assert.DoesNotContain("lives 0", output);
+    }
 }
