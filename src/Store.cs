@@ -405,9 +405,13 @@ internal static class Store
         if (sor == null) return;
         if (_state == DayState.Skipped)
         {
-            // settings entry: no visit, but the run made it this far today
+            // settings entry: no visit, but the run made it this far today. Days missed before it
+            // are checked as at a recorded landing, so a gap still counts.
             if (Game.IsServer && Game.IsHosting && _runIsHosts && sor.gameStats is not null)
+            {
+                CheckDays(sor.gameStats.daysSpent);
                 Run.DaysSeen = Math.Max(Run.DaysSeen, sor.gameStats.daysSpent + 1);
+            }
             ResetDay();
             return;
         }
@@ -595,6 +599,7 @@ internal static class Store
             var vanilla = HaulMath.Vanilla(_vanillaHaul, v.ShipBefore ?? 0, v.Wipe);
             v.Haul = vanilla.Haul;
             v.HaulMethod = "vanilla";
+            v.Lost = vanilla.Lost;
         }
         v.Host = false;
         // Local ids use the commit time's ticks, so they never collide with a host id of the form

@@ -90,11 +90,14 @@ public class NoHostTests
     [Fact]
     public void A_client_with_no_host_records_its_own_day_to_all_time_only()
     {
-        var output = ExampleProcess.Run("join Bob " + ExampleProcess.FreePort() + "\ncrew Alice Bob\nstart\nwait 24\n" + Scripts.MoonDay + "\nshow");
+        var output = ExampleProcess.Run("join Bob " + ExampleProcess.FreePort() + "\ncrew Alice Bob\nstart\nwait 24\n" + Scripts.MoonDay + "\nshow" +
+            "\nland\ndie Alice Drowning\ndie Bob Drowning\nleave\ntakeoff 0");
         Assert.Contains("nothing listens on 127.0.0.1", output);
         Assert.Contains("The host doesn't seem to run MoonHistory", output);
         Assert.Contains("Day 1 on 41 Experimentation recorded locally (all time only): haul 200 (vanilla), 1 death(s)", output);
         Assert.Contains("History: host has no MoonHistory · all time 1 visit, avg 200", output);
+        // A wipe: the 350 on the client's ship at landing is lost.
+        Assert.Contains("Day 2 on 41 Experimentation recorded locally (all time only): haul 0 (vanilla), 2 death(s), team wipe (lost 350)", output);
     }
 
     [Fact]

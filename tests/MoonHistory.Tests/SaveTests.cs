@@ -37,6 +37,10 @@ public class SaveTests
         output = ExampleProcess.Run(Restart.Replace("day 3", "day 0") + "\nland\nshow", first.Folder);
         Assert.Contains("The save is at day 0 but this run's history is at day 1: the slot was reset elsewhere, starting a new run", output);
         Assert.Contains("Visits: 0 this run · 1 all time", output);
+
+        // A first day that isn't recorded (RecordCompany off) still counts the days before it.
+        output = ExampleProcess.Run("set General RecordCompany false\n" + Restart.Replace("ExperimentationLevel 41 Experimentation", "CompanyBuildingLevel 71 Gordion") + "\nland\nleave\ntakeoff 0", first.Folder);
+        Assert.Contains("2 day(s) of this run weren't recorded (save is at day 3, record at day 1)", output);
     }
 
     [Fact]
