@@ -58,7 +58,7 @@ internal static class Game
     internal static string CauseTag(PlayerControllerB player) => "Vanilla" + player.causeOfDeath;
 
     /// <summary>The type of that full name in any loaded assembly, or null.</summary>
-    internal static Type T(string fullName)
+    internal static Type FindType(string fullName)
     {
         foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
         {
@@ -85,7 +85,7 @@ internal static class Game
     /// <summary>SimpleTeamLives' life count; null when that mod isn't loaded.</summary>
     internal static int? StlLives() => StaticField("SimpleTeamLives.TeamLives", "Lives") as int?;
 
-    /// <summary>A static field of a type found by T, or null when the type or field isn't there.</summary>
+    /// <summary>A static field of a type found by FindType, or null when the type or field isn't there.</summary>
     private static object StaticField(string typeName, string field)
-        => T(typeName)?.GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+        => FindType(typeName)?.GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
 }

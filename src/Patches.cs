@@ -75,7 +75,7 @@ namespace MoonHistory
             // session starts.
             _bcmTried = true;
             // Looked up by name at run time. When that mod is absent, nothing is patched.
-            var type = Game.T("BrutalCompanyMinus.Minus.EventManager");
+            var type = Game.FindType("BrutalCompanyMinus.Minus.EventManager");
             if (type == null) return;
             // This runs after startup, so it adds to Wanted/Applied after they were logged.
             if (Patch("BCM events (host)", AccessTools.Method(type, "ApplyEvents"), postfix: "BcmApply_Post"))
