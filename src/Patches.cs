@@ -15,12 +15,12 @@ namespace MoonHistory
         /// </summary>
         internal static int Wanted;
         internal static int Applied;
-        private static Harmony _h;
+        private static Harmony _harmony;
         private static bool _bcmTried;
 
-        internal static void Apply(Harmony h)
+        internal static void Apply(Harmony harmony)
         {
-            _h = h;
+            _harmony = harmony;
             Patch("session start", AccessTools.Method(typeof(StartOfRound), "Start"),
                   postfix: "SorStart_Post");
             Patch("landing (host)", AccessTools.Method(typeof(StartOfRound), "StartGame"),
@@ -55,7 +55,7 @@ namespace MoonHistory
                 // makes this lookup fail.
                 var pre = prefix != null ? new HarmonyMethod(AccessTools.Method(typeof(Patches), prefix)) { priority = prefixPriority } : null;
                 var post = postfix != null ? new HarmonyMethod(AccessTools.Method(typeof(Patches), postfix)) { priority = postfixPriority } : null;
-                _h.Patch(target, prefix: pre, postfix: post);
+                _harmony.Patch(target, prefix: pre, postfix: post);
                 Applied++;
                 return true;
             }
